@@ -283,7 +283,7 @@ namespace MitaNix.PeopleMinder
                                 {
                                     // pwdLastSet is a Windows file time, a count of 100-nanosecond
                                     // intervals.
-                                    Int64 lPwdLastSet = (Int64)result.Properties["pwdLastSet"][0];
+                                    Int64 lPwdLastSet = Convert.ToInt64(result.Properties["pwdLastSet"][0]);
                                     LoggingHelper.WriteMessage(string.Format("pwdLastSet={0}", lPwdLastSet), LoggingLevel.Verbose);
 
                                     // Values of zero or less are skipped, so such accounts never

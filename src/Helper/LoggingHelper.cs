@@ -12,7 +12,7 @@ namespace MitaNix.PeopleMinder.Helper
 	public class LoggingHelper
 	{
 		private static string _logFile;
-		private static LoggingLevel _loggingLevel;
+		private static LoggingLevel _loggingLevel = LoggingLevel.Info;
 		private static LoggingMode _loggingMode;
 
 		public static string LogFile

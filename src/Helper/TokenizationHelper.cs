@@ -48,7 +48,7 @@ namespace MitaNix.PeopleMinder.Helper
 								// resumes inside the token, so the token's text is copied
 								// unchanged. For example, "%Mail%" with no Mail key stays
 								// "%Mail%".
-								continue;
+								break;
 							case USERATTR_MAIL:
 								if(htUserAttributes.ContainsKey(USERATTR_MAIL))
 								{
@@ -56,7 +56,7 @@ namespace MitaNix.PeopleMinder.Helper
 									outString.Write(sMail);
 									i = j;
 								}
-								continue;
+								break;
 							case USERATTR_PRINCIPAL_NAME:
 								if(htUserAttributes.ContainsKey(USERATTR_PRINCIPAL_NAME))
 								{
@@ -64,7 +64,7 @@ namespace MitaNix.PeopleMinder.Helper
 									outString.Write(strUPN);
 									i = j;
 								}
-								continue;
+								break;
 							case USERATTR_SAM_ACCT_NAME:
 								if(htUserAttributes.ContainsKey(USERATTR_SAM_ACCT_NAME))
 								{
@@ -72,13 +72,16 @@ namespace MitaNix.PeopleMinder.Helper
 									outString.Write(sSANA);
 									i = j;
 								}
-								continue;
+								break;
 							// For an unknown name, the '%' is copied and the closing '%' may start
 							// a new token. So "%x%Mail%" gives "%x" followed by the mail value.
 							default:
 								outString.Write(parameter[i]);
 								continue;
 						} //switch(token)
+						// A known token without its key: the '%' is written here.
+						if(i<j)
+							outString.Write(parameter[i]);
 					} //if token found
 					else
 					{

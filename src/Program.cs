@@ -257,7 +257,8 @@ namespace MitaNix.PeopleMinder
                         {
                             LoggingHelper.WriteMessage("ProcessConfigurationFile(string): Got searcher", LoggingLevel.Verbose);
 
-                            foreach (SearchResult result in search.FindAll())
+                            using SearchResultCollection results = search.FindAll();
+                            foreach (SearchResult result in results)
                             {                                
                                 // note that we have to handle all the data explicitly outside the foreach loop because under some circumstances, an exception is occurring on the internal GetDirectoryEntry call 
                                 //	in the foreach loop with the DirectoryEntry property on the SearchResult class.  Recent .NET framework updates to correct DirectorySearcher issues appear to have introduced the issue.
@@ -481,7 +482,7 @@ namespace MitaNix.PeopleMinder
                 {
                     LoggingHelper.WriteMessage(string.Format("{0} - {1} password expires in {2} {3}(s).  mail={4}; userPrincipalName={5}; SAMAccountName={6}.", DateTime.Now.ToString(), destinationEmail, daysToExpiration, configurationItem.PasswordAgeUnit, email, upn, samAccountName), LoggingLevel.Info);
 
-                    MailMessage message = new MailMessage();
+                    using MailMessage message = new MailMessage();
                     message.To.Add(new MailAddress(destinationEmail));
                     message.From = new MailAddress(configurationItem.Message.FromAddress);
                     message.Subject = string.Format("{0}{1}", isTest ? "Test " : String.Empty, TokenizationHelper.deTokenizeMessageParameter(configurationItem.Message.Subject, htUserAttributes));
@@ -495,7 +496,7 @@ namespace MitaNix.PeopleMinder
                     if (configurationItem.SmtpPort > 0)
                         iConfigurationSmtpPort = configurationItem.SmtpPort;
 
-                    SmtpClient client = new SmtpClient(configurationItem.SmtpServer, iConfigurationSmtpPort);
+                    using SmtpClient client = new SmtpClient(configurationItem.SmtpServer, iConfigurationSmtpPort);
 
                     // Explicit credentials are used only when both user name and password are
                     // non-empty, and the domain is optional. Otherwise the

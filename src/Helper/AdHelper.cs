@@ -78,7 +78,7 @@ namespace MitaNix.PeopleMinder.Helper
 		{
 			LoggingHelper.WriteMessage("GetRootDseAttributes(): start", LoggingLevel.Verbose);
 			
-			DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+			using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
 			RootDseAttributes rootDseAttributes;
 
 			// check for a valid directory entry

@@ -386,8 +386,8 @@ namespace MitaNix.PeopleMinder
         /// <summary>
         /// Process a test message
         /// </summary>
-        /// <paraM name="configFile">the configuration file to read</paraM>
-        /// <paraM name="destinationAddress"></paraM>
+        /// <param name="configFile">the configuration file to read</param>
+        /// <param name="destinationAddress"></param>
         private static void ProcessTestMessages(string configFile, string destinationAddress)
         {
             // Test messages read the same settings file as a normal run and have already passed

@@ -123,6 +123,7 @@ namespace MitaNix.PeopleMinder.Tests
             File.WriteAllText(configFile, "not XML");
             string workFolder = Environment.CurrentDirectory;
             // A new application domain starts LoggingHelper from its defaults, as a run does.
+            // It is not unloaded: unloading a domain can crash Mono's thread pool later on.
             AppDomain domain = AppDomain.CreateDomain("settings", null, AppDomain.CurrentDomain.SetupInformation);
             string output;
             try
@@ -134,7 +135,6 @@ namespace MitaNix.PeopleMinder.Tests
             }
             finally
             {
-                AppDomain.Unload(domain);
                 Environment.CurrentDirectory = workFolder;
             }
 
